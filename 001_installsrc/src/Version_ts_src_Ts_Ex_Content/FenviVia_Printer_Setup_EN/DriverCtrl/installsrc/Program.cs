@@ -1,0 +1,9 @@
+namespace installprinter
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}
