@@ -144,7 +144,7 @@ namespace FenviViaServerXlsConverter
 					int idx = 1;
 					while(Bexist)
 					{
-						strNewFileName = (strDir + "\\" + strFileName + "(" + (idx).ToString() + ")" + strExt);
+						strNewFileName = System.IO.Path.Combine(strDir, strFileName + "(" + (idx).ToString() + ")" + strExt);
 						Bexist = File.Exists(strNewFileName);
 						idx++;
 					}
@@ -234,7 +234,7 @@ namespace FenviViaServerXlsConverter
             foreach ( FileInfo fiConv in diInput.GetFiles( "*.pdf" ) )
             {
                 string strFullPath;
-                strFullPath = strInFolder + @"\" + fiConv.Name;
+                strFullPath = Path.Combine(strInFolder, fiConv.Name);
                 File.Delete(strFullPath);
             }
         }
@@ -247,7 +247,7 @@ namespace FenviViaServerXlsConverter
 
             foreach (FileInfo fiConv in diInput.GetFiles("*.pdf"))
             {
-                strResult = strInFolder + @"\" + fiConv.Name;
+                strResult = Path.Combine(strInFolder, fiConv.Name);
                 return nConvertFile;
             }
 
