@@ -122,6 +122,10 @@ namespace FenviVia.Tests
             Assert.StartsWith("%PDF-", strPdf);
             Assert.Contains("(book.xls)", strPdf);
             Assert.Empty(Directory.GetFiles(strPrinterPath));
+
+            // A PDF that is moved out on the last try is a success too.
+            Assert.Equal(11111, fnConvert("PDF", "book.xls", "last.pdf", 0, 0));
+            Assert.True(File.Exists(Path.Combine(strDir, "last.pdf")));
         }
 
         [Fact]

@@ -124,7 +124,7 @@ namespace FenviViaServerXlsConverter
             }
 
             string strRegPolicy = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_CLASSES_ROOT\.xls", "Content Type", "NULL");
-            if (strRegPolicy == "NULL")
+            if (strRegPolicy == null || strRegPolicy == "NULL")
                 return NEW_FF_IN_DOES_NOT_INSTALLED_EXCEL;
 
             if ( File.Exists( strOutput ) )
@@ -218,7 +218,7 @@ namespace FenviViaServerXlsConverter
                     bIsSuccess = false;
                 }               
 
-                if (nTryCount > nTimeOut)
+                if (!bIsSuccess && nTryCount > nTimeOut)
                 {
                     bIsSuccess = true;
                     nRtn = NEW_FF_IN_NO_QUIT;
