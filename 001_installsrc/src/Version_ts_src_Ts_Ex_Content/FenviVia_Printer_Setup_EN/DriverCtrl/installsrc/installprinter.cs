@@ -46,8 +46,8 @@ namespace installprinter
                 string regpath = string.Format("\"C:\\Program Files\\FenviVia\\{0}\\DriverCtrl\\{1}\"", name, reg);
                 string file_path = string.Format("\"C:\\Program Files\\FenviVia\\{0}\\DriverCtrl\\{1}\"", name, file);
                 string cmd = string.Format("{0} {1}", type, printer);
-                Process p = Process.Start(file_path, cmd);
-                Process p1 = Process.Start("regedit", "/s " + regpath);
+                Process.Start(file_path, cmd);
+                Process.Start("regedit", "/s " + regpath);
             }
             catch
             {
@@ -67,7 +67,7 @@ namespace installprinter
                 string file = Context.Parameters["file"];
                 string file_path = string.Format("\"C:\\Program Files\\FenviVia\\{0}\\DriverCtrl\\{1}\"", name, file);
                 string cmd = string.Format("{0} {1}", type, printer);
-                Process p = Process.Start(file_path, cmd);
+                Process.Start(file_path, cmd);
             }
             catch
             {
