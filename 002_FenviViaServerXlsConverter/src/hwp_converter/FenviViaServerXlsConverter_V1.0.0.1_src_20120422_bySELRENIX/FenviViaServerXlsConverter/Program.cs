@@ -30,7 +30,7 @@ namespace FenviViaServerXlsConverter
             if ((args.Length == 1) && (args[0] == "-ver"))
             {
                 Console.WriteLine("version : {0}\n", strVersion);
-                return 11111;
+                return NEW_FF_IN_SUCC;
             }
 
             for (int i = 0; i < args.Length; i++)
