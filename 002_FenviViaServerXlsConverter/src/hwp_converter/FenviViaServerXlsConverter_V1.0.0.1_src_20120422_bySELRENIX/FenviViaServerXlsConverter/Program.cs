@@ -112,8 +112,6 @@ namespace FenviViaServerXlsConverter
             int nRtn = NEW_FF_IN_UNKNOWN_ERR;
             string strPDFName = "";
 
-            string strConvertPath = strPrinterPath;
-
             if (strInput == string.Empty || strInput == "" || strOutput == string.Empty || strOutput == "" || strKey == string.Empty || strKey == "")
                 return NEW_FF_IN_QUIT;
 
@@ -155,7 +153,7 @@ namespace FenviViaServerXlsConverter
             try
             {
                 // convert 폴더내의 기존 파일 삭제.
-                fnDeleteFileInFolder( strConvertPath );
+                fnDeleteFileInFolder( strPrinterPath );
             }
             catch
             {
@@ -167,9 +165,7 @@ namespace FenviViaServerXlsConverter
             try
             {
                 oDoc = ClassExcel.Workbooks.Open(strInput, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing);
-                object oTotalPage = false;
-
-                oDoc.PrintOut(oMissing, oMissing, oMissing, oTotalPage, strPrinterName, oMissing, oMissing, oMissing);
+                oDoc.PrintOut(oMissing, oMissing, oMissing, false, strPrinterName, oMissing, oMissing, oMissing);
             }
             catch (System.Exception)
             {
@@ -203,7 +199,7 @@ namespace FenviViaServerXlsConverter
 
                 try
                 {
-                    if (fnGetMakePDFFile(strConvertPath, out strPDFName) == 0)
+                    if (fnGetMakePDFFile(strPrinterPath, out strPDFName) == 0)
                     {
                         if (File.Exists(strPDFName))
                         {
@@ -233,22 +229,19 @@ namespace FenviViaServerXlsConverter
 
             foreach ( FileInfo fiConv in diInput.GetFiles( "*.pdf" ) )
             {
-                string strFullPath;
-                strFullPath = Path.Combine(strInFolder, fiConv.Name);
-                File.Delete(strFullPath);
+                File.Delete(Path.Combine(strInFolder, fiConv.Name));
             }
         }
 
         public static int fnGetMakePDFFile(string strInFolder, out string strResult)
         {
             DirectoryInfo diInput = new DirectoryInfo(strInFolder);
-            int nConvertFile = 0;
             strResult = "";
 
             foreach (FileInfo fiConv in diInput.GetFiles("*.pdf"))
             {
                 strResult = Path.Combine(strInFolder, fiConv.Name);
-                return nConvertFile;
+                return 0;
             }
 
             return -1;
