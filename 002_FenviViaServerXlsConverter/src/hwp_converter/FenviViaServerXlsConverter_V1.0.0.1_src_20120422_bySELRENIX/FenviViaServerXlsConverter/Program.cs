@@ -142,7 +142,7 @@ namespace FenviViaServerXlsConverter
 					int idx = 1;
 					while(Bexist)
 					{
-						strNewFileName = System.IO.Path.Combine(strDir, strFileName + "(" + (idx).ToString() + ")" + strExt);
+						strNewFileName = System.IO.Path.Combine(strDir, strFileName + "(" + idx.ToString() + ")" + strExt);
 						Bexist = File.Exists(strNewFileName);
 						idx++;
 					}
